@@ -113,7 +113,7 @@ namespace FixpackB_Setup_For_SelfUpgrade
                             // Dism runs in its own cmd session, so it needs its own "cd" into the
                             // package folder. Provisioning registers the package for every new
                             // user profile and needs an elevated process.
-                            CommandOutput("cd \"" + gAppxFolderPath + @"\" + packageDir + "\"", "Dism /Online /Add-Provisionedappxpackage /packagepath:" + packagePath + " /dependencypackagepath:" + packagePath1 + " /dependencypackagepath:" + packagePath2 + " /dependencypackagepath:" + packagePath3 + " /dependencypackagepath:" + packagePath4 + " /dependencypackagepath:" + packagePath5 + " /dependencypackagepath:" + packagePath6 + " /licensepath:" + licensePath);
+                            CommandOutput("cd /d \"" + gAppxFolderPath + @"\" + packageDir + "\"", "Dism /Online /Add-Provisionedappxpackage /packagepath:" + packagePath + " /dependencypackagepath:" + packagePath1 + " /dependencypackagepath:" + packagePath2 + " /dependencypackagepath:" + packagePath3 + " /dependencypackagepath:" + packagePath4 + " /dependencypackagepath:" + packagePath5 + " /dependencypackagepath:" + packagePath6 + " /licensepath:" + licensePath);
                         }
                         else
                         {
@@ -145,7 +145,7 @@ namespace FixpackB_Setup_For_SelfUpgrade
                             }
                             // The x86 path provisions with /SkipLicense because it reads no
                             // license path.
-                            CommandOutput("cd \"" + gAppxFolderPath + @"\" + packageDir + "\"", "Dism /Online /Add-Provisionedappxpackage /packagepath:" + packagePath + " /dependencypackagepath:" + packagePath1 + " /dependencypackagepath:" + packagePath2 + " /dependencypackagepath:" + packagePath3 + " /SkipLicense");
+                            CommandOutput("cd /d \"" + gAppxFolderPath + @"\" + packageDir + "\"", "Dism /Online /Add-Provisionedappxpackage /packagepath:" + packagePath + " /dependencypackagepath:" + packagePath1 + " /dependencypackagepath:" + packagePath2 + " /dependencypackagepath:" + packagePath3 + " /SkipLicense");
                         }
                     }
                 }

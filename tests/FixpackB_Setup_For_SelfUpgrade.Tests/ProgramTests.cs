@@ -35,9 +35,10 @@ namespace FixpackB_Setup_For_SelfUpgrade.Tests
             }
         }
 
-        private static string Run(string arguments, string installerExitCode = "0")
+        private static string Run(string arguments, string installerExitCode = "0", string workingDirectory = "")
         {
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Folder, "FixpackB_Setup_For_SelfUpgrade"), arguments);
+            start.WorkingDirectory = workingDirectory;
             start.RedirectStandardOutput = true;
             start.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             start.Environment["PSModulePath"] = Stubs;
@@ -51,10 +52,15 @@ namespace FixpackB_Setup_For_SelfUpgrade.Tests
             }
         }
 
-        [Fact]
-        public void RegistersProvisionsThenRunsTheInstaller()
+        /// <summary>
+        /// "/proc" is on another file system, which the cmd stand-in takes as another drive.
+        /// </summary>
+        [Theory]
+        [InlineData("")]
+        [InlineData("/proc")]
+        public void RegistersProvisionsThenRunsTheInstaller(string workingDirectory)
         {
-            string output = Run("");
+            string output = Run("", "0", workingDirectory);
             int registered = output.IndexOf("Registered StoreApp.msixbundle with dependencies " + Dependencies + "\n");
             int provisioned = output.IndexOf("Provisioned StoreApp.msixbundle with dependencies " + Dependencies.Replace(",", "") + " and licence StoreApp_License.xml\n");
             int installer = output.IndexOf("Setup_msi.exe -s -win32\n");
