@@ -221,8 +221,8 @@ namespace FixpackB_Setup_For_SelfUpgrade
         /// </summary>
         private static string GetUWPVersion()
         {
-            string UWP_ACTC_070_PackageName = "Alririo Care Center S";
-            string UWP_ACC_070_PackageName = "Alririo Control Center S";
+            string UWP_ACC_070_PackageName = "Alririo Care Center S";
+            string UWP_ACTC_070_PackageName = "Alririo Control Center S";
             var packageManager = new PackageManager();
             string currentUserSID = WindowsIdentity.GetCurrent().User.Value;
             foreach (Package package in packageManager.FindPackagesForUserWithPackageTypes(currentUserSID, PackageTypes.Main))
@@ -239,7 +239,7 @@ namespace FixpackB_Setup_For_SelfUpgrade
                 {
                     if (CheckEnvironment.Instance.CheckModelType() == ModelType.Gaming)
                     {
-                        if (!packageName.Equals(UWP_ACC_070_PackageName))
+                        if (!packageName.Equals(UWP_ACTC_070_PackageName))
                         {
                             continue;
                         }
@@ -247,7 +247,7 @@ namespace FixpackB_Setup_For_SelfUpgrade
                     }
                     else if (CheckEnvironment.Instance.CheckModelType() == ModelType.Consumer)
                     {
-                        if (packageName.Equals(UWP_ACTC_070_PackageName))
+                        if (packageName.Equals(UWP_ACC_070_PackageName))
                         {
                             return package.Id.Version.ToString();
                         }
